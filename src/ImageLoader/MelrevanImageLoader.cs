@@ -96,6 +96,7 @@ namespace StsMap.ImageLoader
             emission.enabled = false;
 
             Debug.Log($"Spawning the effect object of {imageName} successful!");
+            effectObjects[imageName] = effectObj;
 
             return effectObj;
         }

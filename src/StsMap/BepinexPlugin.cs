@@ -48,6 +48,7 @@ namespace StsMap
                              true, // The default value
                              "If true, the boss node at the end of the map is also hidden until you are within vision range."); // Description of the option to show in the config file
 
+            Localization.StsMapLocalization.Init();
             EntityManager.RegisterSelf();
 			harmony.PatchAll();
 		}

@@ -5,7 +5,6 @@ using LBoL.ConfigData;
 using LBoLEntitySideloader.Attributes;
 using LBoLEntitySideloader.Entities;
 using LBoLEntitySideloader.Resource;
-using LBoL.EntityLib.Exhibits.Shining;
 using HarmonyLib;
 using LBoL.Core;
 

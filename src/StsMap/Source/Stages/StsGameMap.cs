@@ -1,6 +1,5 @@
 using LBoL.Core;
 using LBoL.Core.Stations;
-using LBoL.Core.Units;
 using LBoL.Base;
 using LBoL.Base.Extensions;
 using LBoL.EntityLib.Stages.NormalStages;
