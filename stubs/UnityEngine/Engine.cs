@@ -9,12 +9,11 @@ namespace UnityEngine
 
     public class Object
     {
-        internal static readonly List<Object> DontDestroyed = new List<Object>();
-
         public virtual string name { get; set; }
         public HideFlags hideFlags { get; set; }
 
-        public static void DontDestroyOnLoad(Object target) => DontDestroyed.Add(target);
+        // No scene is ever unloaded here, so every object already outlives scene loads.
+        public static void DontDestroyOnLoad(Object target) { }
 
         // Destroys a game object or a behaviour: each behaviour gets its OnDestroy.
         public static void Destroy(Object obj)
