@@ -19,6 +19,10 @@ namespace StsMap.Tests
         private static bool Fogged(MapNodeWidget w) => w.iconImage.gameObject.activeSelf && w.iconImage.sprite == w.bossUnselect;
         private static string Tooltip(MapNodeWidget w) => w.GetComponent<SimpleTooltipSource>().Title;
 
+        // Out of a vision range of 2 from column visitedX, and not a trade, select or supply node.
+        private static bool Foggable(MapNodeWidget w, int visitedX) =>
+            w.MapNode.X > visitedX + 2 && w.MapNode.StationType is not (StationType.Trade or StationType.Select or StationType.Supply);
+
         [Fact]
         public void WideMap_SpreadsRowsAndShrinksNodes_FiveWideMapStaysAsDrawn()
         {
@@ -62,7 +66,7 @@ namespace StsMap.Tests
                 var panel = Host.OpenMap(stsMap: true, seed: 5, Library.CreateJadeBox("FogOfWarJadeBox"));
                 var widgets = Widgets(panel);
                 var boss = widgets.Single(w => w.MapNode.StationType == StationType.Boss);
-                Assert.All(widgets, w => Assert.Equal(w.MapNode.X > 2 && w.MapNode.StationType is not (StationType.Trade or StationType.Select or StationType.Supply), Fogged(w)));
+                Assert.All(widgets, w => Assert.Equal(Foggable(w, 0), Fogged(w)));
                 Assert.All(widgets.Where(w => Fogged(w) && w != boss), w => Assert.Equal("???", Tooltip(w)));
                 Assert.Equal(("TradeIcon", "Trade"), (widgets.First(w => w.MapNode.X == 5).iconImage.sprite.name, Tooltip(widgets.First(w => w.MapNode.X == 5))));
                 Assert.False(boss.bossName.gameObject.activeSelf);
@@ -75,7 +79,7 @@ namespace StsMap.Tests
                     panel.UpdateMapNodesStatus();
                     var revealed = widgets.Where(w => w.MapNode.X == node.X + 2 && w != boss).ToList();
                     Assert.All(revealed, w => Assert.Equal((w.MapNode.StationType + "Icon", w.MapNode.StationType.ToString()), (w.iconImage.sprite.name, Tooltip(w))));
-                    Assert.All(widgets, w => Assert.Equal(w.MapNode.X > node.X + 2 && w.MapNode.StationType is not (StationType.Trade or StationType.Select or StationType.Supply), Fogged(w)));
+                    Assert.All(widgets, w => Assert.Equal(Foggable(w, node.X), Fogged(w)));
                 }
                 Assert.True(boss.bossName.gameObject.activeSelf);
                 Assert.False(boss.iconImage.gameObject.activeSelf);
