@@ -56,39 +56,39 @@ namespace StsMap.Source.Stages
         {
             //───────────────────────────────────────────────────────────────────────────
             // STEP 1: Determine path structure.
-            // the total path count `c` has about a ±2 deviance, make sure to record that.
+            // the total room count `roomCount` has about a ±2 deviance, make sure to record that.
             //───────────────────────────────────────────────────────────────────────────
-            int c = 48 + rng.NextInt(-2, 2);
+            int roomCount = 48 + rng.NextInt(-2, 2);
 
             // Combined count of gap and shop nodes.
-            int e = rng.NextInt(7, 9);
+            int restSiteCount = rng.NextInt(7, 9);
 
-            int t = rng.NextInt(3, (int)(e - 3)); // gaps
-            int nx = (int)(e - t); // shops
+            int gapCount = rng.NextInt(3, (int)(restSiteCount - 3)); // gaps
+            int shopCount = (int)(restSiteCount - gapCount); // shops
 
             // make sure each of the two gets at least 3.
-            if (nx < 3)
+            if (shopCount < 3)
             {
-                nx = 3;
-                t = (int)(e - 3);
+                shopCount = 3;
+                gapCount = (int)(restSiteCount - 3);
             }
-            if (t < 3)
+            if (gapCount < 3)
             {
-                t = 3;
-                nx = (int)(e - 3);
+                gapCount = 3;
+                shopCount = (int)(restSiteCount - 3);
             }
 
-            int y = rng.NextInt(1, 2); // Elites at the end of the first hallway.
+            int h1Elites = rng.NextInt(1, 2); // Elites at the end of the first hallway.
 
-            int z = rng.NextInt(2, 4); // Elites
-            int aa = rng.NextInt(2, 4); // Elites
+            int h2Elites = rng.NextInt(2, 4); // Elites
+            int h3Elites = rng.NextInt(2, 4); // Elites
 
-            int p = y + z + aa; // The set specialty rooms that have longevity over guaranteeing path count.
-            int q = c - e - p; // The _normal_ room mass we have target for
-            q = Math.Max(q, 0);
+            int specialRoomCount = h1Elites + h2Elites + h3Elites; // The set specialty rooms that have longevity over guaranteeing path count.
+            int normalRoomCount = roomCount - restSiteCount - specialRoomCount; // The _normal_ room mass we have target for
+            normalRoomCount = Math.Max(normalRoomCount, 0);
 
-            int a1 = Mathf.RoundToInt(q * 0.4f); // Adventures
-            int a2 = q - a1; // Enemies
+            int adventureCount = Mathf.RoundToInt(normalRoomCount * 0.4f); // Adventures
+            int enemyCount = normalRoomCount - adventureCount; // Enemies
 
             //───────────────────────────────────────────────────────────────────────────
             // STEP 2: Placement type of bucket.  This bucket is the flexible bucket we CAN
@@ -100,11 +100,11 @@ namespace StsMap.Source.Stages
             // wide reaching for node types available.
             var bucket = new List<StationType>();
             // for statements filling the bucket with the copies of items equal to the parameters of the bucket.
-            for (int i = 0; i < t; i++) bucket.Add(StationType.Gap);
-            for (int i = 0; i < nx; i++) bucket.Add(StationType.Shop);
-            for (int i = 0; i < z + aa; i++) bucket.Add(StationType.EliteEnemy);
-            for (int i = 0; i < a1; i++) bucket.Add(StationType.Adventure);
-            for (int i = 0; i < a2; i++) bucket.Add(StationType.Enemy);
+            for (int i = 0; i < gapCount; i++) bucket.Add(StationType.Gap);
+            for (int i = 0; i < shopCount; i++) bucket.Add(StationType.Shop);
+            for (int i = 0; i < h2Elites + h3Elites; i++) bucket.Add(StationType.EliteEnemy);
+            for (int i = 0; i < adventureCount; i++) bucket.Add(StationType.Adventure);
+            for (int i = 0; i < enemyCount; i++) bucket.Add(StationType.Enemy);
 
             bucket.Shuffle(rng);
 
@@ -113,15 +113,15 @@ namespace StsMap.Source.Stages
             //───────────────── CONSTRUCTING THE BUCKET FOR THE END OF THE FIRST HALLWAY──────────────────
 
             // Small bucket used for the last column of the first hallway.
-            var mainBucket = new List<StationType>();
+            var h1EndBucket = new List<StationType>();
 
-            for (int i = 0; i < y; i++) mainBucket.Add(StationType.EliteEnemy);
-            mainBucket.Add(StationType.Enemy);
-            mainBucket.Add(StationType.Adventure);
-            mainBucket.Add(StationType.Enemy);
-            mainBucket.Add(StationType.Enemy);
+            for (int i = 0; i < h1Elites; i++) h1EndBucket.Add(StationType.EliteEnemy);
+            h1EndBucket.Add(StationType.Enemy);
+            h1EndBucket.Add(StationType.Adventure);
+            h1EndBucket.Add(StationType.Enemy);
+            h1EndBucket.Add(StationType.Enemy);
 
-            mainBucket.Shuffle(rng);
+            h1EndBucket.Shuffle(rng);
             //───────────────────────────────────────────────────────────────────────────
             // STEP 3 OF BUILDING THE MAP!!!!
             //───────────────────────────────────────────────────────────────────────────
@@ -165,10 +165,10 @@ namespace StsMap.Source.Stages
             var edges = new List<(int fromX, int fromY, int toX)>();
 
             // initial fan-out: 3 or 4 edges out of the start node.
-            int p0Count = rng.NextInt(3, 4); // starting amount of edges
+            int initialPathCount = rng.NextInt(3, 4); // starting amount of edges
             var starterTargets = Enumerable.Range(1, MapWidth - 1).ToList();
             starterTargets.Shuffle(rng);
-            starterTargets = starterTargets.Take(p0Count).ToList();
+            starterTargets = starterTargets.Take(initialPathCount).ToList();
 
             foreach (int target in starterTargets)
                 map.Nodes[0, 0].FollowerList.Add(target);
@@ -195,7 +195,7 @@ namespace StsMap.Source.Stages
 
 
             // INDIRECT TYPE ASSIGNMENTS - x != [0, 5, 10, 15, 16]
-            AssignTypesToHallway(map, rng, 1, 4, mainBucket, bucket, isH1: true);
+            AssignTypesToHallway(map, rng, 1, 4, h1EndBucket, bucket, isH1: true);
             AssignTypesToHallway(map, rng, 6, 9, bucket);
             AssignTypesToHallway(map, rng, 11, 14, bucket);
             BepinexPlugin.log.LogInfo($"Remaining in bucket: {bucket.Count}");
@@ -232,7 +232,7 @@ namespace StsMap.Source.Stages
             map.StartNode = map.Nodes[0, 0];
             map.StartNode.Status = MapNodeStatus.Cleared;
             map.BossNode = map.EndNode = map.Nodes[XBoss, 0];
-            LogMapShape(map, p0Count);
+            LogMapShape(map, initialPathCount);
             return map;
         }
 
