@@ -61,7 +61,7 @@ namespace StsMap.Source.Patching
         else
         {
 
-            float layerCount = (float)(width - 1);
+            float layerCount = width - 1;
             float layerCenter = (1f + layerCount) / 2f;
 
             float targetMultiplier = 740f / (layerCount - layerCenter);
@@ -155,7 +155,7 @@ namespace StsMap.Source.Patching
             // Skip scaling for boss nodes
             if (mapNode.StationType == StationType.Boss) return;
 
-            float scaleFactor = 5.0f / (float)(width - 1);
+            float scaleFactor = 5.0f / (width - 1);
 
             RectTransform rectTransform = __instance.GetComponent<RectTransform>();
 

@@ -63,19 +63,19 @@ namespace StsMap.Source.Stages
             // Combined count of gap and shop nodes.
             int restSiteCount = rng.NextInt(7, 9);
 
-            int gapCount = rng.NextInt(3, (int)(restSiteCount - 3)); // gaps
-            int shopCount = (int)(restSiteCount - gapCount); // shops
+            int gapCount = rng.NextInt(3, restSiteCount - 3); // gaps
+            int shopCount = restSiteCount - gapCount; // shops
 
             // make sure each of the two gets at least 3.
             if (shopCount < 3)
             {
                 shopCount = 3;
-                gapCount = (int)(restSiteCount - 3);
+                gapCount = restSiteCount - 3;
             }
             if (gapCount < 3)
             {
                 gapCount = 3;
-                shopCount = (int)(restSiteCount - 3);
+                shopCount = restSiteCount - 3;
             }
 
             int h1Elites = rng.NextInt(1, 2); // Elites at the end of the first hallway.
