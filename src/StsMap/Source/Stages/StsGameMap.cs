@@ -162,7 +162,7 @@ namespace StsMap.Source.Stages
             // STEP 4: first step: Generating the edges. Core map shape
             //───────────────────────────────────────────────────────────────────────────
 
-            var edges = new List<(int fromX, int fromY, int toX)>();
+            var edges = new List<(int fromX, int fromY, int toY)>();
 
             // initial fan-out: 3 or 4 edges out of the start node.
             int initialPathCount = rng.NextInt(3, 4); // starting amount of edges
@@ -294,7 +294,7 @@ namespace StsMap.Source.Stages
         }
 
         // Walk a hallway from (xStart, startY) to (xEnd, ~) by pseudorandomly choosing connections.
-            private static void WalkHallway(GameMap map, List<(int fromX, int fromY, int toX)> edges,
+            private static void WalkHallway(GameMap map, List<(int fromX, int fromY, int toY)> edges,
                                                 RandomGen rng, int xStart, int xEnd,
                                                 int entryX, int entryY, int startY, int landmarkX)
         {
@@ -336,7 +336,7 @@ namespace StsMap.Source.Stages
 
         // Extend hallways out of a landmark column.
         // Each node in the landmark connects to a path wlaker at its corresponding Y.
-        private static void WalkFromLandmark(GameMap map, List<(int fromX, int fromY, int toX)> edges,
+        private static void WalkFromLandmark(GameMap map, List<(int fromX, int fromY, int toY)> edges,
                                              RandomGen rng, int landmarkX, int xHallStart, int xHallEnd,
                                              int nextLandmarkX)
         {
@@ -350,7 +350,7 @@ namespace StsMap.Source.Stages
                 if (node == null) continue;
 
                 // only landmark nodes that are reached from the previous hallway
-                bool hasIncoming = edges.Any(e => e.fromX == landmarkX - 1 && e.toX == y);
+                bool hasIncoming = edges.Any(e => e.fromX == landmarkX - 1 && e.toY == y);
                 if (!hasIncoming) continue;
 
                 WalkHallway(map, edges, rng,
@@ -362,7 +362,7 @@ namespace StsMap.Source.Stages
         }
 
         // Connect every node of the last hallway column to a single landmark node.
-        private static void ConvergeToSingle(GameMap map, List<(int fromX, int fromY, int toX)> edges,
+        private static void ConvergeToSingle(GameMap map, List<(int fromX, int fromY, int toY)> edges,
                                              int xFrom, int xTo, int toY)
         {
             var activeRows = new List<int>();
@@ -497,7 +497,7 @@ namespace StsMap.Source.Stages
         //
         // We need to respect Y-axis lanes, and try our hardest to avoid crossings otherwire npode distrubtion protections
         // may collapse.
-        private static void PepperNodes(GameMap map, List<(int fromX, int fromY, int toX)> edges,
+        private static void PepperNodes(GameMap map, List<(int fromX, int fromY, int toY)> edges,
                                         RandomGen rng, List<StationType> bucket,
                                         int xStart, int xEnd, int act, bool isH1 = false, int maxNodes = int.MaxValue)
         {
@@ -578,7 +578,7 @@ namespace StsMap.Source.Stages
         }
 
         // Lane crossings: extra edges to neighbouring lanes
-        private static void AddCrossConnections(GameMap map, List<(int fromX, int fromY, int toX)> edges,
+        private static void AddCrossConnections(GameMap map, List<(int fromX, int fromY, int toY)> edges,
                                                 RandomGen rng, int xStart, int xEnd)
         {
             for (int x = xStart; x < xEnd; x++)
@@ -622,7 +622,7 @@ namespace StsMap.Source.Stages
         // Hallway nodes missing a predecessor or a successor are patched with a single edge if one fits,
         // otherwise removed. The sweep repeats until no node is removed.
 
-        private static void SweepAndPruneOrphans(GameMap map, List<(int fromX, int fromY, int toX)> edges)
+        private static void SweepAndPruneOrphans(GameMap map, List<(int fromX, int fromY, int toY)> edges)
         {
             bool needsSweep = true;
 
@@ -682,7 +682,7 @@ namespace StsMap.Source.Stages
         }
 
         // Try to patch a node that lacks one kind of connection.
-        private static bool TryRescue(GameMap map, List<(int fromX, int fromY, int toX)> edges,
+        private static bool TryRescue(GameMap map, List<(int fromX, int fromY, int toY)> edges,
                                       int x, int y, bool missingPred, bool missingSucc)
         {
             var station = map.Nodes[x, y].StationType;
@@ -729,7 +729,7 @@ namespace StsMap.Source.Stages
         }
 
         // Remove a node and all edges referencing it.
-        private static void KillNode(GameMap map, List<(int fromX, int fromY, int toX)> edges, int x, int y)
+        private static void KillNode(GameMap map, List<(int fromX, int fromY, int toY)> edges, int x, int y)
         {
             map.Nodes[x, y] = null;
 
@@ -749,11 +749,11 @@ namespace StsMap.Source.Stages
 
             edges.RemoveAll(e =>
                 (e.fromX == x && e.fromY == y) ||
-                (e.fromX == x - 1 && e.toX == y));
+                (e.fromX == x - 1 && e.toY == y));
         }
 
         // Add an edge if legal (not crossing, not duplicate, both nodes exist).
-        private static bool TryAddEdge(GameMap map, List<(int fromX, int fromY, int toX)> edges,
+        private static bool TryAddEdge(GameMap map, List<(int fromX, int fromY, int toY)> edges,
                                        int fx, int fy, int tx, int ty)
         {
             if (map.Nodes[fx, fy] == null || map.Nodes[tx, ty] == null) return false;
@@ -767,15 +767,15 @@ namespace StsMap.Source.Stages
 
         // True if an edge from x to x+1 would cross an existing edge.
         // Crossing = strictly opposing Y directions between adjacent columns.
-        private static bool WouldCross(List<(int fromX, int fromY, int toX)> edges, int x, int fromY, int toY)
+        private static bool WouldCross(List<(int fromX, int fromY, int toY)> edges, int x, int fromY, int toY)
         {
-            foreach (var (ex, efy, etx) in edges)
+            foreach (var (ex, efy, ety) in edges)
             {
                 if (ex != x) continue;
-                if (efy == fromY && etx == toY) continue;  // exact match handled by caller
-                int after = efy - fromY;
-                int next = etx - toY;
-                if (after != 0 && next != 0 && (after > 0) != (next > 0)) return true;
+                if (efy == fromY && ety == toY) continue;  // exact match handled by caller
+                int fromDelta = efy - fromY;
+                int toDelta = ety - toY;
+                if (fromDelta != 0 && toDelta != 0 && (fromDelta > 0) != (toDelta > 0)) return true;
             }
             return false;
         }
