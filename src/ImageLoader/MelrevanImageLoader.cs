@@ -10,10 +10,10 @@ namespace StsMap.ImageLoader
 {
     public sealed class MelrevanImageLoader
     {
-        // 1. Holds all of our effect objects
+        // Holds all of our effect objects
         public static Dictionary<string, GameObject> effectObjects = new Dictionary<string, GameObject>();
 
-        // 2. A hidden, static parent to keep the scene hierarchy clean and prevent destruction
+        // A hidden, static parent to keep the scene hierarchy clean and prevent destruction
         public static GameObject effectParent;
 
         // Standard image extension

@@ -77,7 +77,7 @@ namespace StsMap.Source.Patching
 
             int targetIndex = -1;
 
-            // 1. Find: (mapNode.Y - 2.50f) * 350f
+            // Find: (mapNode.Y - 2.50f) * 350f
             for (int i = 0; i < codes.Count - 3; i++)
             {
                 if (codes[i].opcode == OpCodes.Ldc_R4 && (float)codes[i].operand == 2.50f &&
@@ -119,7 +119,7 @@ namespace StsMap.Source.Patching
     }
 
     // ---------------------------------------------------------------------------------------------------
-    // 2. SCALE NODES (MapNodeWidget.Initialize Postfix):
+    // SCALE NODES (MapNodeWidget.Initialize Postfix):
     // ---------------------------------------------------------------------------------------------------
     [HarmonyPatch(typeof(MapNodeWidget), "Initialize")]
     public static class MapNodeWidget_Initialize_ScalePatch

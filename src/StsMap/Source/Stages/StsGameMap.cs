@@ -55,7 +55,7 @@ namespace StsMap.Source.Stages
         public static GameMap CreateStSStyleMap(RandomGen rng, [CanBeNull] string bossId, bool isSelectingBoss)
         {
             //───────────────────────────────────────────────────────────────────────────
-            // STEP 1: Determine path structure.
+            // Determine path structure.
             // the total room count `roomCount` has about a ±2 deviance, make sure to record that.
             //───────────────────────────────────────────────────────────────────────────
             int roomCount = 48 + rng.NextInt(-2, 2);
@@ -91,7 +91,7 @@ namespace StsMap.Source.Stages
             int enemyCount = normalRoomCount - adventureCount; // Enemies
 
             //───────────────────────────────────────────────────────────────────────────
-            // STEP 2: Placement type of bucket.  This bucket is the flexible bucket we CAN
+            // Placement type of bucket.  This bucket is the flexible bucket we CAN
             // delete nodes from.  This lets the bucket dynamically hit its target depending on the initial path generation.
             //───────────────────────────────────────────────────────────────────────────
 
@@ -123,16 +123,16 @@ namespace StsMap.Source.Stages
 
             h1EndBucket.Shuffle(rng);
             //───────────────────────────────────────────────────────────────────────────
-            // STEP 3 OF BUILDING THE MAP!!!!
+            // Fixed nodes: start, landmark columns, gap and boss.
             //───────────────────────────────────────────────────────────────────────────
 
 
 
             var map = new GameMap(MapLevels, MapWidth, GameMap.UiType.WindGod, bossId);
-            // ── 3a. Start node (STS: Neow starter node) ──
+            // ── Start node (STS: Neow starter node) ──
             map.Nodes[0, 0] = new MapNode(map, 0, 0, act: 1) { StationType = StationType.Entry };
 
-            // ── 3b. Landmark columns ──
+            // ── Landmark columns ──
             // X = 5: boss select / trade
             for (int row = 1; row < MapWidth; row++)
             {
@@ -159,7 +159,7 @@ namespace StsMap.Source.Stages
             };
 
             //───────────────────────────────────────────────────────────────────────────
-            // STEP 4: first step: Generating the edges. Core map shape
+            // Generating the edges. Core map shape
             //───────────────────────────────────────────────────────────────────────────
 
             var edges = new List<(int fromX, int fromY, int toY)>();
@@ -190,7 +190,7 @@ namespace StsMap.Source.Stages
             // The gap node leads on to the boss.
             map.Nodes[XGap, 0].FollowerList.Add(0);
             //───────────────────────────────────────────────────────────────────────────
-            // STEP 5: CONFIGURATION OF HALLWAY
+            // CONFIGURATION OF HALLWAY
             //───────────────────────────────────────────────────────────────────────────
 
 
@@ -201,7 +201,7 @@ namespace StsMap.Source.Stages
             BepinexPlugin.log.LogInfo($"Remaining in bucket: {bucket.Count}");
 
             //───────────────────────────────────────────────────────────────────────────
-            // STEP 6: CROSSING CONNECTIONS
+            // CROSSING CONNECTIONS
             //
             // In STS, ~2/3 of per-node edges are alternate-path connections to other
             // hallway lanes.
@@ -222,12 +222,12 @@ namespace StsMap.Source.Stages
             AddCrossConnections(map, edges, rng, xStart: 11, xEnd: 14);  // H3
 
             //───────────────────────────────────────────────────────────────────────────
-            // STEP 7: SWEEP: Pull all nodes into line with vanilla requirements.
+            // SWEEP: Pull all nodes into line with vanilla requirements.
             //───────────────────────────────────────────────────────────────────────────
             SweepAndPruneOrphans(map, edges);
 
             //───────────────────────────────────────────────────────────────────────────
-            // STEP 8: Start node setup:
+            // Start node setup:
             //───────────────────────────────────────────────────────────────────────────
             map.StartNode = map.Nodes[0, 0];
             map.StartNode.Status = MapNodeStatus.Cleared;
@@ -618,7 +618,7 @@ namespace StsMap.Source.Stages
             }
         }
 
-        // --- STEP 7: Cleanup / Integrity Sweep ---
+        // --- Cleanup / Integrity Sweep ---
         // Hallway nodes missing a predecessor or a successor are patched with a single edge if one fits,
         // otherwise removed. The sweep repeats until no node is removed.
 
