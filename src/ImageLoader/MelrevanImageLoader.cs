@@ -51,9 +51,8 @@ namespace StsMap.ImageLoader
             if (effectParent == null)
             {
                 Debug.Log("Spawned effect parent");
-                GameObject newParent = new GameObject("EffectParent");
-                UnityEngine.Object.DontDestroyOnLoad(newParent);
-                effectParent = newParent;
+                effectParent = new GameObject("EffectParent");
+                UnityEngine.Object.DontDestroyOnLoad(effectParent);
                 effectParent.transform.position = new Vector3(-10f, 0f, 0f);
             }
 

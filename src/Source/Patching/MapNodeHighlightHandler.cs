@@ -138,8 +138,7 @@ namespace StsMap.Source.Patching
                     dupOuter.name = "RightClickHighlightRing";
                     dupOuter.transform.localScale = new Vector3(1.2f, 1.2f, 1f);
 
-                    Image dupOuterImage = dupOuter.GetComponent<Image>();
-                    dupOuterImage.color = Color.yellow;
+                    dupOuter.GetComponent<Image>().color = Color.yellow;
 
                     dupOuter.SetActive(false);
 

@@ -16,7 +16,7 @@ namespace StsMap.Source.Stages
 
         public override StageConfig MakeConfig()
         {
-            StageConfig config = new StageConfig(
+            return new StageConfig(
             MainName: nameof(BambooForestStS),
             Stage0Event: nameof(BambooForest0),
             Stage1Event: nameof(BambooForest1),
@@ -27,8 +27,6 @@ namespace StsMap.Source.Stages
             Stage3: 11,
             EmptyEvent: BlackPattern.Id,
             Length: 16);
-
-            return config;
         }
     }
 

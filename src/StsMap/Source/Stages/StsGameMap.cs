@@ -666,12 +666,7 @@ namespace StsMap.Source.Stages
                             continue;
                         }
 
-                        bool missingPred = !hasPredecessors;
-                        bool missingSucc = !hasSuccessors;
-
-                        bool rescued = TryRescue(map, edges, x, y, missingPred: missingPred, missingSucc: missingSucc);
-
-                        if (!rescued)
+                        if (!TryRescue(map, edges, x, y, missingPred: !hasPredecessors, missingSucc: !hasSuccessors))
                         {
                             KillNode(map, edges, x, y);
                             needsSweep = true;
