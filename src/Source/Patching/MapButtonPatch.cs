@@ -86,11 +86,11 @@ namespace StsMap.Source.Patching
             var tooltip = toggleGo.GetComponent<SimpleTooltipSource>();
             if (tooltip != null) tooltip.SetDirect("StS Map", "Use the Slay the Spire-style map generator.");
 
-            var sw2 = toggleGo.GetComponent<SwitchWidget>();
-            if (sw2 != null)
+            var toggleSwitch = toggleGo.GetComponent<SwitchWidget>();
+            if (toggleSwitch != null)
             {
-                sw2.SetValueWithoutNotifier(UseStSMap, true);
-                RewireListener(sw2, panel, vanillaFunc);
+                toggleSwitch.SetValueWithoutNotifier(UseStSMap, true);
+                RewireListener(toggleSwitch, panel, vanillaFunc);
                 ApplyToggle(panel, UseStSMap, vanillaFunc);
             }
 
