@@ -430,7 +430,7 @@ namespace StsMap.Source.Stages
 
         // A Node's placement is determined by Station type and the columns they occupy, plus neighbours...
         // so we force these types of rules, and check neighbours with helper methods in a pipeline of checks.
-        private static bool IsPlacementValid(StationType candidate, StationType? predecessor, int x, int xEnd, bool isH1)
+        private static bool IsPlacementValid(StationType candidate, StationType? neighbour, int x, int xEnd, bool isH1)
         {
             if (x == 1 && candidate != StationType.Enemy) return false;     // since x=0 persistently autoconnects to x=1 divergents
             if (x < 4 && IsRestSite(candidate)) return false;
@@ -438,7 +438,7 @@ namespace StsMap.Source.Stages
             if (isH1 && candidate == StationType.EliteEnemy && x != xEnd) return false;
 
             // no two of the same type in a row, except enemies and adventures.
-            if (predecessor.HasValue && predecessor.Value == candidate &&
+            if (neighbour.HasValue && neighbour.Value == candidate &&
                 candidate != StationType.Enemy && candidate != StationType.Adventure)
                 return false;
 
@@ -451,7 +451,7 @@ namespace StsMap.Source.Stages
             var node = map.Nodes[x, y];
 
             // look ahead and behind for continutiy anomalies
-            if (!IsPlacementValid(candidate, predecessor: null, x, xEnd, isH1)) return false;
+            if (!IsPlacementValid(candidate, neighbour: null, x, xEnd, isH1)) return false;
 
             if (node != null)
             {
