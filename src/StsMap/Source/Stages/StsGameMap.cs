@@ -78,12 +78,12 @@ namespace StsMap.Source.Stages
                 shopCount = restSiteCount - 3;
             }
 
-            int h1Elites = rng.NextInt(1, 2); // Elites at the end of the first hallway.
+            int h1EndElites = rng.NextInt(1, 2); // Elites at the end of the first hallway.
 
-            int h2Elites = rng.NextInt(2, 4); // Elites
-            int h3Elites = rng.NextInt(2, 4); // Elites
+            int eliteRoll1 = rng.NextInt(2, 4); // Elites
+            int eliteRoll2 = rng.NextInt(2, 4); // Elites
 
-            int specialRoomCount = h1Elites + h2Elites + h3Elites; // The set specialty rooms that have longevity over guaranteeing path count.
+            int specialRoomCount = h1EndElites + eliteRoll1 + eliteRoll2; // The set specialty rooms that have longevity over guaranteeing path count.
             int normalRoomCount = roomCount - restSiteCount - specialRoomCount; // The _normal_ room mass we have target for
             normalRoomCount = Math.Max(normalRoomCount, 0);
 
@@ -102,7 +102,7 @@ namespace StsMap.Source.Stages
             // for statements filling the bucket with the copies of items equal to the parameters of the bucket.
             for (int i = 0; i < gapCount; i++) bucket.Add(StationType.Gap);
             for (int i = 0; i < shopCount; i++) bucket.Add(StationType.Shop);
-            for (int i = 0; i < h2Elites + h3Elites; i++) bucket.Add(StationType.EliteEnemy);
+            for (int i = 0; i < eliteRoll1 + eliteRoll2; i++) bucket.Add(StationType.EliteEnemy);
             for (int i = 0; i < adventureCount; i++) bucket.Add(StationType.Adventure);
             for (int i = 0; i < enemyCount; i++) bucket.Add(StationType.Enemy);
 
@@ -115,7 +115,7 @@ namespace StsMap.Source.Stages
             // Small bucket used for the last column of the first hallway.
             var h1EndBucket = new List<StationType>();
 
-            for (int i = 0; i < h1Elites; i++) h1EndBucket.Add(StationType.EliteEnemy);
+            for (int i = 0; i < h1EndElites; i++) h1EndBucket.Add(StationType.EliteEnemy);
             h1EndBucket.Add(StationType.Enemy);
             h1EndBucket.Add(StationType.Adventure);
             h1EndBucket.Add(StationType.Enemy);
